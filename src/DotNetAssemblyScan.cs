@@ -323,11 +323,17 @@ namespace com.ibm.dotnet.patterns
 			// Get only the underlying type for nullable types...
 			if (isNullableType)
 			{
-				// Takes the text between the first "[" and the first "]". For
-				// "System.Nullable`1[System.Int32]" that is 18 to 30, giving "System.Int32". The
-				// "&" was already stripped above, so by-ref nullables give the same result.
+				// Takes the text between the first "[" and the "]" that closes it, counting the
+				// brackets of nested type arguments. For "System.Nullable`1[System.Int32]" that is
+				// 18 to 30, giving "System.Int32". The "&" was already stripped above, so by-ref
+				// nullables give the same result.
 				int startIndex = baseType.IndexOf("[") + 1;
-				int endIndex = baseType.IndexOf("]");
+				int endIndex = startIndex;
+				for (int depth = 1; depth > 0; endIndex++)
+				{
+					depth += baseType[endIndex] == '[' ? 1 : baseType[endIndex] == ']' ? -1 : 0;
+				}
+				endIndex--;
 				int length = endIndex - startIndex;
 				baseType = baseType.Substring(startIndex, length);
 			}
@@ -378,7 +384,12 @@ namespace com.ibm.dotnet.patterns
 				// Same extraction as for parameters: "System.Nullable`1[System.Decimal]" gives
 				// "System.Decimal".
 				int startIndex = typeName.IndexOf("[") + 1;
-				int endIndex = typeName.IndexOf("]");
+				int endIndex = startIndex;
+				for (int depth = 1; depth > 0; endIndex++)
+				{
+					depth += typeName[endIndex] == '[' ? 1 : typeName[endIndex] == ']' ? -1 : 0;
+				}
+				endIndex--;
 				int length = endIndex - startIndex;
 				typeName = typeName.Substring(startIndex, length);
 			}

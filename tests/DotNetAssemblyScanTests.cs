@@ -70,6 +70,7 @@ namespace com.ibm.dotnet.patterns
 				"  public class Widget : Dep.BaseThing {\n" +
 				"    [System.Obsolete] [System.STAThread]\n" +
 				"    public decimal? Compute(int a, ref string b, out int c, int? d, ref int? e, int f = 5) { c = 0; return null; }\n" +
+				"    public System.Collections.Generic.KeyValuePair<int, string>? Pair(System.Collections.Generic.KeyValuePair<int, string>? p) { return p; }\n" +
 				"  }\n" +
 				"  public interface IThing { }\n" +
 				"  public struct Point { }\n" +
@@ -104,6 +105,12 @@ namespace com.ibm.dotnet.patterns
 			};
 			string[] fields = { "name", "input", "output", "reference", "optional", "position", "nullable", "baseType" };
 			Assert.Equal(expected, method["parameters"].ChildNodes.Cast<XmlElement>().Select(p => string.Join(" ", fields.Select(f => p[f].InnerText))));
+			
+			// The base type of a nullable ends at the bracket that closes its own type argument.
+			string pair = "System.Collections.Generic.KeyValuePair`2[System.Int32,System.String]";
+			method = widget["methods"].ChildNodes.Cast<XmlElement>().Single(m => m["name"].InnerText == "Pair");
+			Assert.Equal(pair, method["baseType"].InnerText);
+			Assert.Equal(pair, method["parameters"]["parameter"]["baseType"].InnerText);
 		}
 		
 		[Fact]
