@@ -112,16 +112,14 @@ namespace com.ibm.dotnet.patterns
 				classRoot.AppendChild(baseTypeElement);
 			}
 			
-			string classNamespace = type.Namespace;
 			XmlElement namespaceElement = document.CreateElement("namespace");
-			namespaceElement.InnerText = classNamespace;
+			namespaceElement.InnerText = type.Namespace;
 			classRoot.AppendChild(namespaceElement);
 			
-			bool publicClass = type.IsVisible;
 			XmlElement publicElement = document.CreateElement("visible");
 			// Booleans are lower-cased so they read "true"/"false", as in XML Schema, not
 			// "True"/"False".
-			publicElement.InnerText = publicClass.ToString ().ToLower ();
+			publicElement.InnerText = type.IsVisible.ToString ().ToLower ();
 			classRoot.AppendChild(publicElement);
 			
 			XmlElement enabledElement = document.CreateElement("enabled");
@@ -183,14 +181,13 @@ namespace com.ibm.dotnet.patterns
 			try {
 				foreach (object attributeData in method.GetCustomAttributesData())
 				{
-					string attribute = attributeData.ToString();
 					// Attributes are joined with "|" and no separator comes before the first one,
 					// e.g. "[A()]|[B()]".
 					if (attributeIndex++ > 0)
 					{
 						attributes += "|";
 					}
-					attributes += attribute;
+					attributes += attributeData.ToString();
 				}
 			}
 			catch (Exception) {
@@ -279,7 +276,7 @@ namespace com.ibm.dotnet.patterns
 			bool refParam = parameter.ParameterType.IsByRef;
 			// C# out parameters are also by-ref types; clearing the flag keeps 'reference' true
 			// only for ref parameters, so out and ref never both report true.
-			if ((refParam) && parameter.IsOut)
+			if (refParam && parameter.IsOut)
 			{
 				refParam = false;
 			}
@@ -302,7 +299,7 @@ namespace com.ibm.dotnet.patterns
 			// The test works on the type's text form, e.g. "System.Nullable`1[System.Int32]". A
 			// by-ref nullable such as "System.Nullable`1[System.Int32]&" also starts with the
 			// prefix, so 'nullable' is true for it.
-			bool isNullableType = (pType.ToString().StartsWith(NULLABLE_TYPE_NAME));
+			bool isNullableType = pType.ToString().StartsWith(NULLABLE_TYPE_NAME);
 			
 			XmlElement nullableElm = document.CreateElement("nullable");
 			nullableElm.InnerText = isNullableType.ToString().ToLower ();
@@ -315,8 +312,7 @@ namespace com.ibm.dotnet.patterns
 			// Dropping the last character gives "System.Int32".
 			if (baseType.EndsWith("&"))
 			{
-				int lenBaseType = baseType.Length - 1;
-				baseType = baseType.Remove(lenBaseType, 1);
+				baseType = baseType.Remove(baseType.Length - 1, 1);
 			}
 			
 			//
@@ -362,7 +358,7 @@ namespace com.ibm.dotnet.patterns
 			// Process nullable return type
 			//
 			Type fromType = method.ReturnType;
-			bool isNullableType = (fromType.ToString().StartsWith(NULLABLE_TYPE_NAME));
+			bool isNullableType = fromType.ToString().StartsWith(NULLABLE_TYPE_NAME);
 			
 			XmlElement nullableElement = document.CreateElement("nullable");
 			nullableElement.InnerText = isNullableType.ToString().ToLower ();
@@ -373,8 +369,7 @@ namespace com.ibm.dotnet.patterns
 			string typeName = fromType.ToString ();
 			if (typeName.EndsWith("&"))
 			{
-				int lenTypeName = typeName.Length - 1;
-				typeName = typeName.Remove(lenTypeName, 1);
+				typeName = typeName.Remove(typeName.Length - 1, 1);
 			}
 			
 			//
@@ -409,11 +404,10 @@ namespace com.ibm.dotnet.patterns
 			//
 			// Subscribe to the assembly resolution event
 			//
-			AppDomain appDomain = AppDomain.CurrentDomain;
 			// Reflection-only loads raise this event for every referenced assembly. Without the
 			// handler, inspecting types whose members touch other assemblies throws, and the scan
 			// ends in an 'exception' element.
-			appDomain.ReflectionOnlyAssemblyResolve += new ResolveEventHandler(ReflectionOnlyResolveEventHandler);
+			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += new ResolveEventHandler(ReflectionOnlyResolveEventHandler);
 			
 			//
 			// Create document...
