@@ -295,11 +295,11 @@ namespace com.ibm.dotnet.patterns
 			//
 			// Process nullable parameter
 			//
-			Type pType = parameter.ParameterType;
+			Type parameterType = parameter.ParameterType;
 			// The test works on the type's text form, e.g. "System.Nullable`1[System.Int32]". A
 			// by-ref nullable such as "System.Nullable`1[System.Int32]&" also starts with the
 			// prefix, so 'nullable' is true for it.
-			bool isNullableType = pType.ToString().StartsWith(NULLABLE_TYPE_NAME);
+			bool isNullableType = parameterType.ToString().StartsWith(NULLABLE_TYPE_NAME);
 			
 			XmlElement nullableElm = document.CreateElement("nullable");
 			nullableElm.InnerText = isNullableType.ToString().ToLower ();
@@ -307,7 +307,7 @@ namespace com.ibm.dotnet.patterns
 			
 			//
 			// A by-reference type name ends with "&". Just remove it.
-			string baseType = pType.ToString ();
+			string baseType = parameterType.ToString ();
 			// ParameterType.ToString() of a by-ref parameter ends in "&", e.g. "System.Int32&".
 			// Dropping the last character gives "System.Int32".
 			if (baseType.EndsWith("&"))
@@ -357,8 +357,8 @@ namespace com.ibm.dotnet.patterns
 			//
 			// Process nullable return type
 			//
-			Type fromType = method.ReturnType;
-			bool isNullableType = fromType.ToString().StartsWith(NULLABLE_TYPE_NAME);
+			Type returnType = method.ReturnType;
+			bool isNullableType = returnType.ToString().StartsWith(NULLABLE_TYPE_NAME);
 			
 			XmlElement nullableElement = document.CreateElement("nullable");
 			nullableElement.InnerText = isNullableType.ToString().ToLower ();
@@ -366,7 +366,7 @@ namespace com.ibm.dotnet.patterns
 			
 			//
 			// A by-reference type name ends with "&". Just remove it.
-			string typeName = fromType.ToString ();
+			string typeName = returnType.ToString ();
 			if (typeName.EndsWith("&"))
 			{
 				typeName = typeName.Remove(typeName.Length - 1, 1);
